@@ -10,6 +10,8 @@ namespace MardiGrasSaver
 {
     static class Win
     {
+        public const uint PFD_DOUBLEBUFFER = 0x01, PFD_DRAW_TO_WINDOW = 0x04, PFD_SUPPORT_OPENGL = 0x20;
+        public const int GWL_STYLE = -16;
         [DllImport("user32.dll")] public static extern IntPtr GetDC(IntPtr h);
         [DllImport("user32.dll")] public static extern int ReleaseDC(IntPtr h, IntPtr dc);
         /// <summary>

@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+public class SaverTests
+{
+    public static string Saver = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BonsTemps.exe");
+
+    public static Process Start(string exe, string args)
+    {
+        var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
+        return Process.Start(psi);
+    }
+
+    public static string Run(string exe, string args, out int code)
+    {
+        using (Process p = Start(exe, args))
+        {
+            string output = p.StandardOutput.ReadToEnd();
+            Assert.True(p.WaitForExit(120000), "still running: " + args);
+            code = p.ExitCode;
+            return output;
+        }
+    }
+
+    [Fact]
+    public void ShotWritesStillsAndFiguresForEachTime()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "shots-" + Guid.NewGuid().ToString("N"));
+        int code;
+        string output = Run(Saver, "/shot \"" + dir + "\" 160 90 5,25.5", out code);
+        Assert.Equal(0, code);
+        Assert.StartsWith("GL ", output);
+        foreach (string t in new[] { "5", "25.5" })
+        {
+            Assert.Contains("t=" + t + "  frame ", output);
+            using (var bmp = new Bitmap(Path.Combine(dir, "t" + t.Replace('.', '_') + ".png")))
+            {
+                Assert.Equal(new Size(160, 90), bmp.Size);
+                int colours = Enumerable.Range(0, 160 * 90).Select(i => bmp.GetPixel(i % 160, i / 160).ToArgb()).Distinct().Count();
+                Assert.True(colours > 100, "only " + colours + " colours");
+            }
+        }
+        Assert.Equal(2, output.Split('\n').Count(l => l.Contains("| HDR10: peak channel ")));
+        Directory.Delete(dir, true);
+    }
+}
