@@ -13,26 +13,31 @@ typedef struct { int32_t l, t, r, b; } RECT;
 
 static Display *dpy;
 static int failed;
+static int (*program_handler)(Display *, XErrorEvent *);
+
+/* X11 errors on this library's own connection (a window that is gone) are noted, not reported;
+ * those of the program's connection still go to its handler. */
+static int note_error(Display *d, XErrorEvent *e)
+{
+    if (d != dpy) return program_handler ? program_handler(d, e) : 0;
+    failed = 1;
+    return 0;
+}
 
 static Display *display(void)
 {
-    if (!dpy) dpy = XOpenDisplay(NULL);
+    if (!dpy && (dpy = XOpenDisplay(NULL))) program_handler = XSetErrorHandler(note_error);
     return dpy;
 }
 
-static int note_error(Display *d, XErrorEvent *e) { (void)d; (void)e; failed = 1; return 0; }
-
-/* Window attributes, or 0 when the window does not exist. The error handler is swapped in only for
- * this call, so the one of the program's own X11 connection stays in force. */
+/* Window attributes, or 0 when the window does not exist. */
 static int attributes(uintptr_t w, XWindowAttributes *wa)
 {
     if (!w || !display()) return 0;
     XSync(dpy, False);
-    int (*old)(Display *, XErrorEvent *) = XSetErrorHandler(note_error);
     failed = 0;
     Status ok = XGetWindowAttributes(dpy, (Window)w, wa);
     XSync(dpy, False);
-    XSetErrorHandler(old);
     return ok && !failed;
 }
 
