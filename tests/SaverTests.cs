@@ -47,4 +47,26 @@ public class SaverTests
         Assert.Equal(2, output.Split('\n').Count(l => l.Contains("| HDR10: peak channel ")));
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public void ProbePresentsHdr10FramesOnAnHdrDisplayAndFallsBackToSdrWithout()
+    {
+        int code;
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\BonsTempsSaver", false);   // the default settings
+        try
+        {
+            Environment.SetEnvironmentVariable("STUB_HDR_DISPLAY", "1");
+            string hdr = Run(Saver, "/probe", out code);
+            Assert.Equal(0, code);
+            Assert.Contains(": HDR on, panel peak ~", hdr);
+            Assert.Contains("HDR10 swapchain 256x144 (BT.2020 PQ, peak 2000 nits), readback copy", hdr);
+            Assert.Contains("30 HDR10 frames presented OK", hdr);
+        }
+        finally { Environment.SetEnvironmentVariable("STUB_HDR_DISPLAY", null); }
+        string sdr = Run(Saver, "/probe", out code);
+        Assert.Equal(0, code);
+        Assert.Contains("interop functions: missing", sdr);
+        Assert.Contains("no display has Windows HDR on -> SDR", sdr);
+        Assert.DoesNotContain("HDR10 frames", sdr);
+    }
 }
