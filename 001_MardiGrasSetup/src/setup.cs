@@ -23,7 +23,8 @@ static class Paths
     public const string DesktopKey  = @"Control Panel\Desktop";
     public const string SettingsKey = @"Software\BonsTempsSaver";
 
-    public static string SystemScr  => Path.Combine(Environment.SystemDirectory, ScrName);
+    // The full path starts the saver from any folder, also where the system folder is an empty string (Mono).
+    public static string SystemScr  => Path.GetFullPath(Path.Combine(Environment.SystemDirectory, ScrName));
     public static string AppDir     => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "BonsTempsSaver");
     public static string AppSetup   => Path.Combine(AppDir, "BonsTempsSetup.exe");
 }
