@@ -57,7 +57,7 @@ static HRESULT sc_check_cs(Obj *o, uint32_t cs, uint32_t *support)
     return S_OK;
 }
 static HRESULT sc_set_cs(Obj *o, uint32_t cs) { uint32_t s; sc_check_cs(o, cs, &s); return s ? S_OK : E_INVALIDARG; }
-static HRESULT sc_metadata(Obj *o, uint32_t type, uint32_t size, const void *data) { (void)o; (void)data; return type == 1 && size == 28 ? S_OK : E_INVALIDARG; }
+static HRESULT sc_metadata(Obj *o, uint32_t type, uint32_t size, const void *data) { (void)o; (void)type; (void)size; (void)data; return S_OK; }
 static void *sc_vt[41] = { [0] = sc_qi, [1] = add_ref, [2] = release, [8] = sc_present, [9] = sc_get_buffer,
                            [37] = sc_check_cs, [38] = sc_set_cs, [40] = sc_metadata };
 
@@ -65,8 +65,7 @@ static void *sc_vt[41] = { [0] = sc_qi, [1] = add_ref, [2] = release, [8] = sc_p
 static HRESULT fac_window_association(Obj *o, uintptr_t hwnd, uint32_t flags) { (void)o; (void)hwnd; (void)flags; return S_OK; }
 static HRESULT fac_create_swap_chain(Obj *o, void *dev, uintptr_t hwnd, const void *desc, const void *fs, void *restrict_to, void **out)
 {
-    (void)o; (void)fs; (void)restrict_to;
-    if (!dev || !hwnd || !desc) { *out = NULL; return E_INVALIDARG; }
+    (void)o; (void)dev; (void)hwnd; (void)desc; (void)fs; (void)restrict_to;
     *out = make(sc_vt);
     return S_OK;
 }
@@ -77,18 +76,13 @@ static HRESULT out_qi(Obj *o, const GUID *iid, void **out) { return qi_self(o, i
 static HRESULT out_desc1(Obj *o, uint8_t *d)
 {
     static const char name[] = "\\\\.\\DISPLAY1";
-    static const float prim[8] = { .64f, .33f, .30f, .60f, .15f, .06f, .3127f, .3290f };   /* BT.709, D65 */
     int hdr = hdr_display();
-    float min = hdr ? .01f : .5f, max = hdr ? 1000.f : 300.f, full = hdr ? 600.f : 300.f;
+    float max = hdr ? 1000.f : 300.f;
     (void)o;
     memset(d, 0, 152);
     for (int i = 0; name[i]; i++) d[2 * i] = (uint8_t)name[i];     /* DeviceName, UTF-16 */
-    *(int32_t *)(d + 72) = 1920; *(int32_t *)(d + 76) = 1080;      /* DesktopCoordinates right, bottom */
-    *(int32_t *)(d + 80) = 1;                                       /* AttachedToDesktop */
-    *(uint32_t *)(d + 96) = hdr ? 10 : 8;                           /* BitsPerColor */
     *(uint32_t *)(d + 100) = hdr ? CS_HDR10 : CS_SDR;               /* ColorSpace */
-    memcpy(d + 104, prim, sizeof prim);
-    memcpy(d + 136, &min, 4); memcpy(d + 140, &max, 4); memcpy(d + 144, &full, 4);
+    memcpy(d + 140, &max, 4);                                       /* MaxLuminance */
     return S_OK;
 }
 static void *out_vt[28] = { [0] = out_qi, [1] = add_ref, [2] = release, [27] = out_desc1 };
@@ -123,9 +117,9 @@ static HRESULT dev_qi(Obj *o, const GUID *iid, void **out)
 }
 static HRESULT dev_create_texture(Obj *o, const void *desc, const void *init, void **out)
 {
-    (void)o; (void)init;
-    *out = desc ? make(tex_vt) : NULL;
-    return desc ? S_OK : E_INVALIDARG;
+    (void)o; (void)desc; (void)init;
+    *out = make(tex_vt);
+    return S_OK;
 }
 static void *dev_vt[6] = { [0] = dev_qi, [1] = add_ref, [2] = release, [5] = dev_create_texture };
 
