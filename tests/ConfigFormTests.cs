@@ -12,7 +12,7 @@ public class ConfigFormTests : IDisposable
     public ConfigFormTests() { Registry.CurrentUser.DeleteSubKeyTree(@"Software\BonsTempsSaver", false); }
     public void Dispose() { Registry.CurrentUser.DeleteSubKeyTree(@"Software\BonsTempsSaver", false); }
 
-    static T[] All<T>(Control c) { return c.Controls.Cast<Control>().SelectMany(k => All<T>(k).Concat(k is T ? new[] { (T)(object)k } : new T[0])).ToArray(); }
+    internal static T[] All<T>(Control c) { return c.Controls.Cast<Control>().SelectMany(k => All<T>(k).Concat(k is T ? new[] { (T)(object)k } : new T[0])).ToArray(); }
 
     // Opens the dialog the way the program does, changes every value, and leaves through the button.
     static void ChangeAndLeave(string button)

@@ -10,7 +10,7 @@ using Xunit;
 public class PreviewTests
 {
     // Distinct colours on screen inside r, which is black until the saver draws there.
-    static int Colours(Rectangle r)
+    internal static int Colours(Rectangle r)
     {
         using (var bmp = new Bitmap(r.Width, r.Height))
         {
@@ -19,7 +19,7 @@ public class PreviewTests
         }
     }
 
-    static bool WaitFor(Func<bool> done)
+    internal static bool WaitFor(Func<bool> done)
     {
         for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 60; Thread.Sleep(200))
         {

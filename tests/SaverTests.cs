@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class SaverTests
@@ -46,6 +48,26 @@ public class SaverTests
         }
         Assert.Equal(2, output.Split('\n').Count(l => l.Contains("| HDR10: peak channel ")));
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void FullscreenDrawsOnTheScreenAndEndsOnAMouseMoveOfMoreThanTenPixels()
+    {
+        Rectangle screen = Screen.PrimaryScreen.Bounds;
+        var at = new Point(screen.Width / 2, screen.Height / 2);
+        Cursor.Position = at;
+        using (Process p = Start(Saver, "/s"))
+        {
+            Assert.True(PreviewTests.WaitFor(() => PreviewTests.Colours(new Rectangle(at.X - 100, at.Y - 100, 200, 200)) > 100), "nothing drawn on the screen");
+            Cursor.Position = new Point(at.X + 4, at.Y);   // the first move is only the baseline
+            Thread.Sleep(500);
+            Cursor.Position = new Point(at.X + 8, at.Y);
+            Thread.Sleep(1000);
+            Assert.False(p.HasExited, "a move of 10 px or less ended the saver");
+            Cursor.Position = new Point(at.X + 60, at.Y);
+            Assert.True(p.WaitForExit(30000), "a move of more than 10 px did not end the saver");
+            Assert.Equal(0, p.ExitCode);
+        }
     }
 
     [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using MardiGrasSetup;
 using Microsoft.Win32;
 using Xunit;
@@ -59,6 +61,19 @@ public class SetupTests : IDisposable
         Assert.Equal(3, Elevated("/elevated-repair \"" + Log + "\""));
         Assert.Equal(2, Elevated("/elevated-install \"" + Log + "\" \"" + Setup + "\" \"" + Path.Combine(work, "missing.scr") + "\""));
         Assert.Contains("[admin] FAILED: ", File.ReadAllText(Log));
+    }
+
+    [Fact]
+    public void CloseEndsTheDialog()
+    {
+        var form = new SetupForm(false);
+        bool stuck = false;
+        var timeout = new System.Windows.Forms.Timer { Interval = 15000 };
+        timeout.Tick += delegate { stuck = true; form.Close(); };
+        form.Shown += delegate { timeout.Start(); ConfigFormTests.All<Button>(form).Single(b => b.Text == "Close").PerformClick(); };
+        Application.Run(form);   // as Program.Main runs it
+        timeout.Dispose();
+        Assert.False(stuck, "Close left the dialog open");
     }
 
     static object ScreenSaver(string set = null)

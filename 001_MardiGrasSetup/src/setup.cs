@@ -244,6 +244,9 @@ class SetupForm : Form
         CancelButton = close;
 
         primary.Click += (k, e) => { if (uninstallMode) DoUninstall(); else DoInstall(); };
+        // The form runs with Application.Run, not ShowDialog, so the button's DialogResult alone
+        // does not close it; Esc clicks it through CancelButton.
+        close.Click   += (k, e) => Close();
     }
 
     static void Launch(string file, string args)
