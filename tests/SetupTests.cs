@@ -18,12 +18,19 @@ public class SetupTests : IDisposable
     public SetupTests() { Directory.CreateDirectory(work); }
     public void Dispose() { Directory.Delete(work, true); }
 
+    // Setup in the work folder, which is also its temp folder, with the stand-ins on PATH.
+    Process Start(string exe, string args)
+    {
+        var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = work };
+        psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs")) + ":" + psi.EnvironmentVariables["PATH"];
+        psi.EnvironmentVariables["TMPDIR"] = work;
+        return Process.Start(psi);
+    }
+
     // An elevated step as RunElevated starts it: mode, log, setup exe, [temp .scr], in the temp folder.
     int Elevated(string args)
     {
-        var psi = new ProcessStartInfo(Setup, args) { UseShellExecute = false, WorkingDirectory = work };
-        psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs")) + ":" + psi.EnvironmentVariables["PATH"];
-        using (Process p = Process.Start(psi))
+        using (Process p = Start(Setup, args))
         {
             Assert.True(p.WaitForExit(60000));
             return p.ExitCode;
@@ -48,7 +55,15 @@ public class SetupTests : IDisposable
             Assert.Equal((int)(new FileInfo(scr).Length / 1024 + 600), k.GetValue("EstimatedSize"));
         }
 
-        Assert.Equal(0, Elevated("/elevated-uninstall \"" + Log + "\" \"" + Setup + "\""));
+        // As Programs and Features runs it: the installed copy with /uninstall, then its Uninstall button
+        // (Tab from Close). The dialog must end, as its exe in the app folder is locked while it runs.
+        using (Process p = Start(Path.Combine(app, "BonsTempsSetup.exe"), "/uninstall"))
+        {
+            Process.Start("xdotool", "search --sync --name \"^Uninstall Laissez\" windowfocus --sync key Tab Return").WaitForExit(30000);
+            bool ended = p.WaitForExit(30000);
+            if (!ended) p.Kill();
+            Assert.True(ended, "the dialog stayed open after uninstalling");
+        }
         Assert.False(File.Exists(installed));
         Assert.Null(Entry());
         for (int i = 0; i < 100 && Directory.Exists(app); i++) Thread.Sleep(100);   // cmd removes it after a pause

@@ -382,6 +382,10 @@ class SetupForm : Form
             status.Text = "Laissez les Bons Temps has been removed.";
             primary.Enabled = false;
             primary.Visible = false;
+            // Programs and Features runs this exe from AppDir, where it stays locked while the dialog
+            // is open, so the dialog closes before the detached cmd removes that folder.
+            if (string.Equals(Path.GetFullPath(Application.ExecutablePath), Path.GetFullPath(Paths.AppSetup), StringComparison.OrdinalIgnoreCase))
+                Close();
         }
         catch (Exception e)
         {
