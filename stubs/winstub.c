@@ -43,6 +43,7 @@ static int attributes(uintptr_t w, XWindowAttributes *wa)
 
 /* ---- user32 ---- */
 uintptr_t GetDC(uintptr_t hwnd) { return display() ? hwnd : 0; }
+int ReleaseDC(uintptr_t hwnd, uintptr_t dc) { return hwnd == dc; }
 
 int GetClientRect(uintptr_t hwnd, RECT *r)
 {

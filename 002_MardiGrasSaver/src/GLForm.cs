@@ -83,6 +83,9 @@ namespace MardiGrasSaver
                     // Reuses the same pixel format so the existing context stays compatible with
                     // the new DC.
                     if (!Win.SetPixelFormat(sdrDc, pf, ref pfd) || !GL.wglMakeCurrent(sdrDc, Ctx)) throw new Exception("SDR fallback failed");
+                    // The hidden host window and its DC are no longer used.
+                    Win.ReleaseDC(target, Dc);
+                    glHost.Dispose();
                     Dc = sdrDc;
                 }
             }
