@@ -183,7 +183,7 @@ namespace MardiGrasSaver
                     GL.GenTextures(1, out glTex);
                     // The flag 2 value asks for write-discard access, so the texture's previous
                     // contents are undefined on each lock.
-                    glObj = GL.DXRegisterObject(glDev, tex, glTex, 0x0DE1, 2); // write-discard access
+                    glObj = GL.DXRegisterObject(glDev, tex, glTex, GL.GL_TEXTURE_2D, 2); // write-discard access
                     interop = glObj != IntPtr.Zero;
                     // If registration fails, the GL name is freed and the readback path takes
                     // over. glDev stays open in that case.
@@ -192,7 +192,7 @@ namespace MardiGrasSaver
             }
             if (!interop)
             {
-                glTex = Renderer.MakeTexture(w, h, 0x8059, 0x1908, 0x8368); // RGB10_A2 + RGBA
+                glTex = Renderer.MakeTexture(w, h, 0x8059, GL.GL_RGBA, 0x8368); // RGB10_A2 + RGBA
                 // One 32-bit packed pixel per texel, so a 1920x1080 image takes 8,294,400 bytes.
                 staging = Marshal.AllocHGlobal(w * h * 4);
             }
@@ -224,9 +224,9 @@ namespace MardiGrasSaver
             {
                 // Reads back the same packed format the texture was created with, at 4-byte row
                 // alignment. That matches a row pitch of W*4 with no padding.
-                GL.BindFramebuffer(0x8CA8, fbo);
-                GL.PixelStorei(0x0D05, 4);
-                GL.ReadPixels(0, 0, W, H, 0x1908, 0x8368, staging); // GL_RGBA / GL_UNSIGNED_INT_2_10_10_10_REV
+                GL.BindFramebuffer(GL.GL_READ_FRAMEBUFFER, fbo);
+                GL.PixelStorei(GL.GL_PACK_ALIGNMENT, 4);
+                GL.ReadPixels(0, 0, W, H, GL.GL_RGBA, 0x8368, staging); // GL_RGBA / GL_UNSIGNED_INT_2_10_10_10_REV
                 update(ctx, tex, 0, IntPtr.Zero, staging, (uint)(W * 4), 0);
             }
             // The copy and present always happen after the unlock or upload, so D3D sees the

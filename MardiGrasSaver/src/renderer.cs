@@ -17,7 +17,7 @@ namespace MardiGrasSaver {
 /// </summary>
 class Renderer {
     static readonly string[] NAMES = { "mask", "beads", "cake", "jester", "trumpet", "fleur", "doubloon", "plume", "crown", "drum" };
-    const int NK = 10;
+    const int NK = Choreo.KINDS;
     uint objProg, bgProg, bgVao;
     uint msFbo, msColor, msDepth;
     int fbW = 0, fbH = 0, samples;
@@ -89,7 +89,7 @@ class Renderer {
         GL.BindTexture(GL.GL_TEXTURE_2D, id);
         Rectangle r = new Rectangle(0, 0, bmp.Width, bmp.Height);
         BitmapData d = bmp.LockBits(r, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        GL.TexImage2D(GL.GL_TEXTURE_2D, 0, 0x8058, bmp.Width, bmp.Height, 0, 0x80E1, GL.GL_UNSIGNED_BYTE, d.Scan0);
+        GL.TexImage2D(GL.GL_TEXTURE_2D, 0, GL.GL_RGBA8, bmp.Width, bmp.Height, 0, 0x80E1, GL.GL_UNSIGNED_BYTE, d.Scan0);
         bmp.UnlockBits(d);
         // Mipmaps are built after the upload because the min filter samples them.
         GL.GenerateMipmap(GL.GL_TEXTURE_2D);
@@ -582,7 +582,7 @@ void main(){
 
         // ---------- camera: an aerial crane passing gently
         float f = (float)t;
-        float camDist = 3.0f;
+        float camDist = Choreo.CAM_D;
         // Camera sway and dolly scale with the choreography strength. At strength 0 the eye sits
         // fixed at (0, 0, 3).
         V3 eye = new V3(1.1f * strength * (float)Math.Sin(f * 0.23), 0.6f * strength * (float)Math.Sin(f * 0.17 + 1.0), camDist + 0.3f * strength);
