@@ -78,11 +78,10 @@ namespace MardiGrasSaver {
         /// seconds toward the next scene. Assumes t &gt;= 0 so the modulo stays non-negative.
         /// </summary>
         public void Timeline(double t, out int scene, out float local, out float blend) {
-            float total = sceneLen;
-            double cycles = t / total;
+            double cycles = t / sceneLen;
             scene = (int)Math.Floor(cycles) % 3;
-            local = (float)(t - Math.Floor(cycles) * total);
-            blend = local > total - TRANS ? Smooth((local - (total - TRANS)) / TRANS) : 0;
+            local = (float)(t - Math.Floor(cycles) * sceneLen);
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0;
         }
 
         // Three-stop color arc, one stop per scene, blended across each
@@ -151,15 +150,15 @@ namespace MardiGrasSaver {
                 float X = -1.15f + r * lx;
                 float s = (r % 2 == 0) ? 1 : -1;
                 float spd = (.09f + .04f * Hash(r, 3)) * s, sp = plen / per;
-                float bw = .12f * Sin((double)r * 2.1) - .04f;
+                float bw = .12f * Sin(r * 2.1) - .04f;
                 for (int k = 0; k < per; k++) {
                     int i = r * per + k; int ki = Kind[i];
                     // Each lane wraps every plen units and is centred on 0, so items leave one
                     // side and re-enter the other.
                     float y = Mod(k * sp + S * spd + Hash(r, 5) * plen, plen) - plen / 2;
                     float ph = y * 1.7f + r * 1.3f + t * .1f;
-                    float x = X + .06f * Sin((double)ph) + .02f * Sin(y * 3.7 - r);
-                    float z = .1f * Cos((double)ph);
+                    float x = X + .06f * Sin(ph) + .02f * Sin(y * 3.7 - r);
+                    float z = .1f * Cos(ph);
                     // Lanes run horizontally: the along-lane y goes into X and the lane position
                     // into Y.
                     V3 P0 = new V3(y, x + .015f * Sin(t * 1.1 + i * .9), bw);
@@ -209,7 +208,7 @@ namespace MardiGrasSaver {
                     int i = 1 + L * per + j;
                     // Items in a stream are spaced evenly across one TOSS period; loop counts
                     // relaunches so each throw draws fresh directions via salt2.
-                    float off = t + (j + Hash(L, 3)) * (TOSS) / per; int loop = (int)Math.Floor(off / TOSS);
+                    float off = t + (j + Hash(L, 3)) * TOSS / per; int loop = (int)Math.Floor(off / TOSS);
                     float lt = off - loop * TOSS;
                     int salt2 = loop * 31 + i;
                     V3 dir = down ? new V3((Hash(salt2, 4) - .5f) * .8f, 1.05f + .35f * Hash(salt2, 5), .25f * (Hash(salt2, 6) - .3f))
@@ -281,7 +280,7 @@ namespace MardiGrasSaver {
             bool fill = mk == 0 && Hash(i, 61) > .86f;
             float nr = Beat(t - g.Len * .6f);
             float u = (g.X + av) / (2 * av);
-            float wv = Sin(u * 6 - t * 1 + g.Y * 1.7), ph2 = Cos(u * 6 - t * 1 + g.Y * 1.7);
+            float wv = Sin(u * 6 - t + g.Y * 1.7), ph2 = Cos(u * 6 - t + g.Y * 1.7);
             float sp2 = fill ? (float)Math.Pow(.5 + .5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0;
             int ki = Kind[i];
             Pose A;
