@@ -52,7 +52,7 @@ namespace MardiGrasSaver {
         }
 
         // ---- timeline: sceneLen of show, no end card ----
-        static int PickKind(float h) { float a2 = 0; for (int k = 0; k < KINDS; k++) { a2 += KWEIGHT[k]; if (h < a2) return k; } return KINDS - 1; }
+        static int PickKind(float h) { float cumulative = 0; for (int k = 0; k < KINDS; k++) { cumulative += KWEIGHT[k]; if (h < cumulative) return k; } return KINDS - 1; }
         // kinds whose interest is on their fixed front: they face the camera
         static bool Facing(int k) { return k == 4; }
         // flat-faced or rod shapes that want to face the camera mostly
@@ -239,8 +239,8 @@ namespace MardiGrasSaver {
 
         // ---- the ring: loop, then melt into a fleur-de-lis ----
         static V3 Loop(float th, float morph, float t) {
-            float c = Sin(th), s = Cos(th);
-            V3 cl = new V3(1.55f * s, .62f * c * (1 + .2f * Sin(2 * th + t * .6)) + .1f * Sin(3 * th - t * .8),
+            float s = Sin(th), c = Cos(th);
+            V3 cl = new V3(1.55f * c, .62f * s * (1 + .2f * Sin(2 * th + t * .6)) + .1f * Sin(3 * th - t * .8),
                            .42f * Sin(2 * th) + .15f * Cos(3 * th + t * .5));
             V3 fl = fleurShape.At(th / (2 * (float)Math.PI));
             V3 fn = new V3(fl.X, fl.Y, .12f * Sin(3 * th));
@@ -265,14 +265,14 @@ namespace MardiGrasSaver {
             float av = Aspect, ah = 1f;
             float sp = .235f * dens;                  // square grid; side spills off the frame
             int nx = (int)Math.Ceiling(2 * av / sp), ny = (int)Math.Ceiling(2 * ah / sp);
-            int rows = nx * ny; Ensure(rows);
+            int cells = nx * ny; Ensure(cells);
             var arr = toB ? b : a;
-            // Items are split into three strands by i % 3; per is the ceiling of rows/3 so each
+            // Items are split into three strands by i % 3; per is the ceiling of cells/3 so each
             // strand spans the full ring.
-            int per = (rows + 3 - 1) / 3;
+            int per = (cells + 3 - 1) / 3;
             float c = Mod(lt, CYC), morph = Morph(c);
             float rx = (float)Math.Sqrt(av * av + ah * ah); // outer radius around (0,0)
-            for (int i = 0; i < rows; i++) {
+            for (int i = 0; i < cells; i++) {
             int xi = i % nx, yi = i / nx;
             V3 g = new V3((xi - (nx - 1) * .5f) * sp, (yi - (ny - 1) * .5f) * sp, 0);
             float rr = g.Len / rx;
@@ -314,7 +314,7 @@ namespace MardiGrasSaver {
             arr[i].S = A.S + (B.S - A.S) * blend; arr[i].Glow = A.Glow + (B.Glow - A.Glow) * blend; arr[i].Calm = .5f;
             arr[i].Tint = TintScale(A.Tint, 1 - blend);
             }
-            return rows;
+            return cells;
         }
 
         // Keeps the even whole part of a tint and fades the remainder by k;

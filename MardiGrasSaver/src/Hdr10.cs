@@ -62,19 +62,19 @@ namespace MardiGrasSaver
         public bool Init(IntPtr hwnd, int w, int h, float peak, Renderer r, bool force)
         {
             W = w; H = h;
-            int fl0;
+            int featureLevel;
             // Flag 0x20 asks for BGRA support, which the GL/D3D interop path relies on. The device
             // and context are owned here until Dispose.
             Check(D3D11CreateDevice(IntPtr.Zero, 1, IntPtr.Zero, 0x20, IntPtr.Zero, 0, 7,
-                out dev, out fl0, out ctx), "D3D11CreateDevice");
-            IntPtr d = QI(dev, "54ec77fa-1377-44e6-8c32-88fd5f44c84c");
+                out dev, out featureLevel, out ctx), "D3D11CreateDevice");
+            IntPtr dxgiDevice = QI(dev, "54ec77fa-1377-44e6-8c32-88fd5f44c84c");
             IntPtr adapter;
-            Check(Fn<GetPtrFn>(d, 7)(d, out adapter), "GetAdapter");
-            Rel(ref d);
+            Check(Fn<GetPtrFn>(dxgiDevice, 7)(dxgiDevice, out adapter), "GetAdapter");
+            Rel(ref dxgiDevice);
 
             // Check if any attached output is HDR-enabled.
             bool anyHdr = false;
-            IntPtr output, oq, fq;
+            IntPtr output, output6, factory;
             // One scratch buffer is reused for each output's description. Its offsets 32, 100 and
             // 140 are read below, so it must stay at least 144 bytes.
             IntPtr descBuf = Marshal.AllocHGlobal(160);
@@ -83,8 +83,8 @@ namespace MardiGrasSaver
             // anyHdr false.
             while (Fn<EnumFn>(adapter, 7)(adapter, o, out output) >= 0)
             {
-                oq = QI(output, "068346e8-aaec-4b84-add7-137f513f77a1");
-                if (oq != IntPtr.Zero && Fn<DescFn>(oq, 27)(oq, descBuf) >= 0)
+                output6 = QI(output, "068346e8-aaec-4b84-add7-137f513f77a1");
+                if (output6 != IntPtr.Zero && Fn<DescFn>(output6, 27)(output6, descBuf) >= 0)
                 {
                     uint cs = (uint)Marshal.ReadInt32(descBuf, 100);
                     // The 32-bit word is reinterpreted bit for bit as a float, not converted
@@ -96,7 +96,7 @@ namespace MardiGrasSaver
                 }
                 // Released on every pass, even when the description query fails, so no output
                 // reference leaks.
-                Rel(ref oq); Rel(ref output); o++;
+                Rel(ref output6); Rel(ref output); o++;
             }
             Marshal.FreeHGlobal(descBuf);
             if (!anyHdr && !force)
@@ -109,7 +109,7 @@ namespace MardiGrasSaver
             Guid iidF2 = new Guid("50c83a1c-e072-4c48-87b0-3630fa36a6d0");
             // The factory comes from the adapter the device actually uses, so the swapchain is
             // created on the same GPU.
-            Check(Fn<GetParentFn>(adapter, 6)(adapter, ref iidF2, out fq), "GetParent(IDXGIFactory2)");
+            Check(Fn<GetParentFn>(adapter, 6)(adapter, ref iidF2, out factory), "GetParent(IDXGIFactory2)");
             Rel(ref adapter);
 
             SWAPDESC1 desc = new SWAPDESC1();
@@ -123,14 +123,14 @@ namespace MardiGrasSaver
             desc.BufferCount = 2;
             desc.Scaling = 0;
             desc.SwapEffect = 4;                                      // FLIP_DISCARD
-            IntPtr scp;
-            Check(Fn<CreateSCFn>(fq, 15)(fq, dev, hwnd, ref desc, IntPtr.Zero, IntPtr.Zero, out scp), "CreateSwapChainForHwnd");
+            IntPtr sc1;
+            Check(Fn<CreateSCFn>(factory, 15)(factory, dev, hwnd, ref desc, IntPtr.Zero, IntPtr.Zero, out sc1), "CreateSwapChainForHwnd");
             // Flag 3 is passed to the factory's window-association call (slot 8) for this hwnd.
-            Fn<MWAFn>(fq, 8)(fq, hwnd, 3);
-            Rel(ref fq);
+            Fn<MWAFn>(factory, 8)(factory, hwnd, 3);
+            Rel(ref factory);
 
-            sc = QI(scp, "94d99bdb-f1f8-4ab0-b236-7da0170edab1"); // IDXGISwapChain3
-            Rel(ref scp);
+            sc = QI(sc1, "94d99bdb-f1f8-4ab0-b236-7da0170edab1"); // IDXGISwapChain3
+            Rel(ref sc1);
             if (sc == IntPtr.Zero) throw new Exception("IDXGISwapChain3 unavailable");
             uint support;
             // The result of this support check is only reported. Colour-space selection goes ahead
@@ -140,8 +140,8 @@ namespace MardiGrasSaver
             Check(Fn<SetCSFn>(sc, 38)(sc, CS_HDR10), "SetColorSpace1(HDR10)");
 
             // HDR10 static metadata: primaries x/y, luminance max/min
-            IntPtr swp = QI(sc, "3d585d5a-bd4a-489e-b1f4-3dbcb6452ffb"); // IDXGISwapChain4
-            if (swp != IntPtr.Zero)
+            IntPtr sc4 = QI(sc, "3d585d5a-bd4a-489e-b1f4-3dbcb6452ffb"); // IDXGISwapChain4
+            if (sc4 != IntPtr.Zero)
             {
                 byte[] md = new byte[28];
                 ushort[] xy = { 35400, 14600, 8500, 39850, 6550, 2300, 15635, 16450 };
@@ -152,8 +152,8 @@ namespace MardiGrasSaver
                 BitConverter.GetBytes(0x32u).CopyTo(md, 20);
                 BitConverter.GetBytes((ushort)peak).CopyTo(md, 24);       // MaxCLL
                 BitConverter.GetBytes((ushort)400).CopyTo(md, 26);         // MaxFALL
-                Fn<MetaFn>(swp, 40)(swp, 1, 28, md);                       // HDR10 metadata
-                Rel(ref swp);
+                Fn<MetaFn>(sc4, 40)(sc4, 1, 28, md);                       // HDR10 metadata
+                Rel(ref sc4);
             }
             Guid iidTex = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
             Check(Fn<GetBufFn>(sc, 9)(sc, 0, ref iidTex, out back), "GetBuffer");

@@ -218,11 +218,11 @@ namespace MardiGrasSaver
                 double sum = 0; int n = 0; float peak = 0;
                 for (int i = 0; i < w * ht; i++)
                 {
-                    float r2 = Pq(px[i * 4]), g = Pq(px[i * 4 + 1]), b = Pq(px[i * 4 + 2]);
-                    peak = Math.Max(peak, Math.Max(r2, Math.Max(g, b)));
+                    float r = Pq(px[i * 4]), g = Pq(px[i * 4 + 1]), b = Pq(px[i * 4 + 2]);
+                    peak = Math.Max(peak, Math.Max(r, Math.Max(g, b)));
                     // Weights are the BT.2020 luma coefficients, the primaries HDR10 output is
                     // encoded in; they sum to 1.
-                    nits[i] = 0.2627f * r2 + 0.6780f * g + 0.0593f * b;
+                    nits[i] = 0.2627f * r + 0.6780f * g + 0.0593f * b;
                     sum += nits[i];
                     if (nits[i] > 1000f) n++;
                 }

@@ -394,8 +394,8 @@ void main(){
         GL.GenVertexArrays(1, out bgVao);
         for (int k = 0; k < NK; k++) {
             Mesh me = new Mesh();
-            using (Stream ms0 = new GZipStream(Res(NAMES[k] + ".mesh"), CompressionMode.Decompress))
-            using (BinaryReader br = new BinaryReader(ms0)) {
+            using (Stream gzip = new GZipStream(Res(NAMES[k] + ".mesh"), CompressionMode.Decompress))
+            using (BinaryReader br = new BinaryReader(gzip)) {
                 // The stream must start with this 4-byte tag. Any other resource is rejected
                 // before its counts are trusted.
                 if (Encoding.ASCII.GetString(br.ReadBytes(4)) != "LOVM") throw new Exception("bad mesh " + NAMES[k]);
@@ -418,11 +418,11 @@ void main(){
                 GL.EnableVertexAttribArray(1); GL.VertexAttribPointer(1, 3, GL.GL_FLOAT, false, 40, new IntPtr(12));
                 GL.EnableVertexAttribArray(2); GL.VertexAttribPointer(2, 3, GL.GL_FLOAT, false, 40, new IntPtr(24));
                 GL.EnableVertexAttribArray(3); GL.VertexAttribPointer(3, 1, GL.GL_FLOAT, false, 40, new IntPtr(36));
-                GL.GenBuffers(1, out me.Ibo);
+                GL.GenBuffers(1, out me.InstanceVbo);
                 // The instance buffer must be bound to GL_ARRAY_BUFFER while attributes 4 to 8 are
                 // specified, because each pointer captures the buffer bound at that moment. The
                 // per-vertex attributes 0 to 3 keep the Vbo.
-                GL.BindBuffer(GL.GL_ARRAY_BUFFER, me.Ibo);
+                GL.BindBuffer(GL.GL_ARRAY_BUFFER, me.InstanceVbo);
                 for (uint a = 0; a < 5; a++) {
                     GL.EnableVertexAttribArray(4 + a);
                     GL.VertexAttribPointer(4 + a, 4, GL.GL_FLOAT, false, 80, new IntPtr(a * 16));
@@ -652,9 +652,9 @@ void main(){
             if (instN[k] == 0) continue;
             Mesh me = meshes[k];
             GL.BindVertexArray(me.Vao);
-            // This rebinding only selects the upload target. The VAO already remembers Ibo for
+            // This rebinding only selects the upload target. The VAO already remembers InstanceVbo for
             // attributes 4 to 8.
-            GL.BindBuffer(GL.GL_ARRAY_BUFFER, me.Ibo);
+            GL.BindBuffer(GL.GL_ARRAY_BUFFER, me.InstanceVbo);
             GCHandle pin = GCHandle.Alloc(inst[k], GCHandleType.Pinned);
             // The instance data is re-specified each frame with only the used bytes (instN*80), as
             // a stream buffer.
